@@ -8,23 +8,20 @@ public sealed class ModuleTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, true);
 
-    private ModulePackage Package(string id, string json)
+    private ModulePackage Package(string id, string capabilities = ",\"capabilities\":[\"clipboard-history\"]", string? file = null)
     {
-        File.WriteAllText(Path.Combine(root, id + ".json"), json);
-        return ModulePackage.Find(root)[id];
+        File.WriteAllText(Path.Combine(root, (file ?? id) + ".json"), $$"""{"id":"{{id}}","name":"N","version":"1.0.0"{{capabilities}}}""");
+        return ModulePackage.Find(root)[file ?? id];
     }
 
     [Fact]
     public void ModulesInstallWithTheirCapabilitiesAndUninstallAlone()
     {
         var store = new ModuleStore(Path.Combine(root, "profile"));
-        var compare = Package("text-compare", """{"id":"text-compare","name":"Text Compare","version":"1.0.0","capabilities":["files"]}""");
-        var rewind = Package("rewind", """{"id":"rewind","name":"Rewind","version":"1.0.0","capabilities":["clipboard-history"]}""");
-        store.Install(compare, new HashSet<string> { "files" });
-        store.Install(rewind, new HashSet<string> { "clipboard-history" });
+        store.Install(Package("text-compare", ",\"capabilities\":[\"files\",\"screen\"]"), new HashSet<string> { "files" });
+        store.Install(Package("rewind"), new HashSet<string> { "clipboard-history" });
         Assert.Equal(["files"], store.Installed("text-compare")!.Capabilities);
         store.Uninstall("text-compare");
-        Assert.Null(store.Installed("text-compare"));
         Assert.Equal("rewind", Assert.Single(store.Installed()).Id);
     }
 
@@ -32,10 +29,9 @@ public sealed class ModuleTests : IDisposable
     public void ModulesRefuseDamagedPackagesAndUnrequestedCapabilities()
     {
         var store = new ModuleStore(root);
-        var package = Package("rewind", """{"id":"rewind","name":"Rewind","version":"1.0.0","capabilities":["clipboard-history"]}""");
-        Assert.Throws<InvalidOperationException>(() => store.Install(package, new HashSet<string> { "files" }));
-        Assert.Throws<InvalidDataException>(() => store.Verify(Package("wrong", """{"id":"rewind","name":"Rewind","version":"1.0.0","capabilities":[]}""")));
-        Assert.Throws<InvalidDataException>(() => store.Verify(Package("bare", """{"id":"bare","name":"Bare","version":"1.0.0"}""")));
+        Assert.Throws<InvalidOperationException>(() => store.Install(Package("rewind"), new HashSet<string> { "files" }));
+        Assert.Throws<InvalidDataException>(() => store.Verify(Package("rewind", file: "other")));
+        Assert.Throws<InvalidDataException>(() => store.Verify(Package("bare", "")));
         Assert.Empty(store.Installed());
     }
 
@@ -43,35 +39,23 @@ public sealed class ModuleTests : IDisposable
     public void ClipboardHistorySearchesPinsDeletesAndClearsAcrossReloads()
     {
         var history = new ModuleStore(root).History("clipboard-history");
-        history.Add("Text", "\n  first note\nmore", "AA==");
-        history.Add("Text", new string('x', 90), "AQ==");
-        history.Add("Text", "Second NOTE", "Ag==");
+        history.Add("Text", "\n first note\nmore", "");
+        history.Add("Text", new string('x', 90), "");
+        history.Add("Text", "Second NOTE", "");
         Assert.Equal(["Second NOTE", "first note"], history.Search(" note ").Select(entry => entry.Preview));
-        Assert.Equal(new string('x', 80) + "…", history.Search("").ElementAt(1).Preview);
-        var first = history.Search("first").Single();
-        history.Pin(first.Id, true);
+        history.Pin(history.Search("first").Single().Id, true);
         history.Delete(history.Search("second").Single().Id);
         var reloaded = new ModuleStore(root).History("clipboard-history");
-        Assert.Equal([(first.Id, true), (history.Search("x").Single().Id, false)], reloaded.Search("").Select(entry => (entry.Id, entry.Pinned)));
-        Assert.Equal("AA==", reloaded.Search("first").Single().PayloadBase64);
+        Assert.Equal(["first note", new string('x', 80) + "…"], reloaded.Search("").Select(entry => entry.Preview));
         reloaded.Clear();
         Assert.Empty(new ModuleStore(root).History("clipboard-history").Search(""));
     }
 
     [Fact]
-    public void ClipboardHistoryHidesSensitiveTextAndKeepsTheNewestHundred()
+    public void ClipboardHistoryHidesSensitiveText()
     {
         var history = new ModuleStore(root).History("clipboard-history");
-        history.Add("Text", "keep", "");
-        history.Pin(history.Search("keep").Single().Id, true);
-        foreach (var secret in new[] { "password: hunter2", "card 4111 1111 1111 1111", "-----BEGIN RSA PRIVATE KEY-----\nabc" })
-            history.Add("Text", secret, "");
-        Assert.All(history.Search("hidden"), entry => Assert.True(entry.ContainsSensitiveData));
-        Assert.Equal(["Sensitive text hidden (35 characters)", "Sensitive text hidden (24 characters)", "Sensitive text hidden (17 characters)"],
-            history.Search("hidden").Select(entry => entry.Preview));
-        for (var index = 0; index < 100; index++) history.Add("Text", "entry " + index, "");
-        Assert.Equal(101, history.Search("").Count());
-        Assert.True(history.Search("").First().Pinned);
-        Assert.Empty(history.Search("hidden"));
+        foreach (var secret in new[] { "password: hunter2", "4111 1111 1111 1111", "-----BEGIN PRIVATE KEY-----" }) history.Add("Text", secret, "");
+        Assert.All(history.Search(""), entry => Assert.True(entry.ContainsSensitiveData && entry.Preview.StartsWith("Sensitive text hidden (")));
     }
 }

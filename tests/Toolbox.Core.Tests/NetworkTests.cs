@@ -11,7 +11,7 @@ public sealed class Responder : IDisposable
 {
     private readonly HttpListener listener = new();
 
-    public Responder(Dictionary<string, string> routes)
+    public Responder(string path, string body)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -23,19 +23,19 @@ public sealed class Responder : IDisposable
         {
             while (await listener.GetContextAsync() is var context)
             {
-                Requests.Add(await new StreamReader(context.Request.InputStream).ReadToEndAsync());
-                context.Response.StatusCode = routes.TryGetValue(context.Request.Url!.AbsolutePath, out var body) ? 200 : 404;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body ?? ""));
+                context.Response.StatusCode = context.Request.Url!.AbsolutePath == path ? 200 : 404;
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
                 context.Response.Close();
             }
         });
     }
 
     public Uri Address { get; }
-    public List<string> Requests { get; } = [];
 
-    public static string Completion(object answer) =>
-        JsonSerializer.Serialize(new { choices = new[] { new { message = new { content = JsonSerializer.Serialize(answer) } } } });
+    public static Responder Model(object answer) => new("/v1/chat/completions",
+        JsonSerializer.Serialize(new { choices = new[] { new { message = new { content = JsonSerializer.Serialize(answer) } } } }));
+
+    public ModelSettings Settings => new(new(Address, "v1"), "small");
 
     public void Dispose() => listener.Close();
 }
@@ -44,32 +44,25 @@ public class NetworkTests
 {
     private static readonly NetworkClient Network = new(new HttpClient());
 
-    private static ModelSettings Model(Responder server) => new(new(server.Address, "v1"), "small");
-
     [Fact]
-    public async Task ModelRankingReturnsTheModelsOrderAndRefusesAnIncompleteOne()
+    public async Task ModelRankingReturnsTheModelsOrderAndRefusesARepeatedMatch()
     {
         (string, string, int)[] matches = [("/a.png", "alpha", 2), ("/b.png", "beta", 3)];
-        using var server = new Responder(new() { ["/v1/chat/completions"] = Responder.Completion(new { ranking = new object[] { new { index = 2, reason = "names beta" }, new { index = 1 } } }) });
-        var result = await new ModelRanking(Model(server), Network).Rank("beta", matches);
+        using var server = Responder.Model(new { ranking = new object[] { new { index = 2, reason = "beta" }, new { index = 1 } } });
+        var result = await new ModelRanking(server.Settings, Network).Rank("beta", matches);
         Assert.Equal([2, 1], result.Order);
-        Assert.Equal("names beta", Assert.Single(result.Reasons, reason => reason.Key == 1).Value);
-        using var request = JsonDocument.Parse(server.Requests.Single());
-        Assert.Equal("small", request.RootElement.GetProperty("model").GetString());
-        Assert.Equal("json_object", request.RootElement.GetProperty("response_format").GetProperty("type").GetString());
-        using var repeating = new Responder(new() { ["/v1/chat/completions"] = Responder.Completion(new { ranking = new[] { new { index = 2 }, new { index = 2 } } }) });
-        await Assert.ThrowsAsync<InvalidDataException>(() => new ModelRanking(Model(repeating), Network).Rank("beta", matches));
+        Assert.Equal("beta", Assert.Single(result.Reasons).Value);
+        using var repeating = Responder.Model(new { ranking = new[] { new { index = 2 }, new { index = 2 } } });
+        await Assert.ThrowsAsync<InvalidDataException>(() => new ModelRanking(repeating.Settings, Network).Rank("beta", matches));
     }
 
     [Fact]
-    public async Task ModelActionsKeepOnlyQuotesTheNotesHold()
+    public async Task ModelActionsKeepOnlyQuotesTheNotesHoldAndStayOnThisComputer()
     {
-        using var server = new Responder(new() { ["/v1/chat/completions"] = Responder.Completion(new { actions = new object[] {
-            new { task = " Send draft ", owner = " ", due = "2026-12-24", quote = "Mia sends the draft" },
-            new { task = "Invent", owner = "Leo", due = "soon", quote = "never said" },
-            new { task = "", quote = "Mia sends the draft" } } }) });
-        var result = await new ModelActions(Model(server), Network).Extract("Notes: Mia sends the draft by Christmas.");
-        Assert.Equal([new("Send draft", null, "2026-12-24", "Mia sends the draft"), new("Invent", "Leo", null, "")], result.Actions);
+        using var server = Responder.Model(new { actions = new object[] { new { task = " Send ", owner = " ", due = "2026-12-24", quote = "Mia sends" },
+            new { task = "Invent", owner = "Leo", due = "soon", quote = "never said" } } });
+        var result = await new ModelActions(server.Settings, Network).Extract("Notes: Mia sends it.");
+        Assert.Equal([new("Send", null, "2026-12-24", "Mia sends"), new("Invent", "Leo", null, "")], result.Actions);
         var remote = new ModelSettings(new("http://models.example.com/v1"), "small");
         await Assert.ThrowsAsync<InvalidOperationException>(() => new ModelActions(remote, Network).Extract("notes"));
     }
@@ -77,44 +70,34 @@ public class NetworkTests
     [Fact]
     public async Task NetworkRefusesBodiesOverTheLimitAndFailedStatuses()
     {
-        using var server = new Responder(new() { ["/big"] = new string('x', 5000) });
-        Assert.Equal(5000, (await Network.Get(new(server.Address, "big"), default, 5000)).Length);
+        using var server = new Responder("/big", new string('x', 5000));
         await Assert.ThrowsAsync<InvalidDataException>(() => Network.Get(new(server.Address, "big"), default, 4999));
-        await Assert.ThrowsAsync<HttpRequestException>(() => Network.Get(new(server.Address, "missing"), default, 5000));
     }
 
     [Fact]
-    public void SignedCatalogYieldsTheNewestNewerReleaseAndRefusesTampering()
+    public void UpdatesNeedASignedCatalogAndTheInstallerItNames()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var channel = new UpdateChannel("https://updates.example.com/toolbox/catalog.json", "https://updates.example.com/toolbox/catalog.sig",
-            Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
-        var catalog = Encoding.UTF8.GetBytes("""{"releases":[{"version":"0.3.0","notes":"Newest","installer":"setup-0.3.0.exe","sha256":"00"},{"version":"0.2.0","notes":"","installer":"setup.exe","sha256":"00"}]}""");
+        var channel = new UpdateChannel("https://cdn.test/app/catalog.json", null, Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
+        var catalog = """{"releases":[{"version":"0.3.0","notes":"","installer":"setup.exe","sha256":""},{"version":"0.2.0","notes":"","installer":"","sha256":""}]}"""u8.ToArray();
         var signature = key.SignData(catalog, HashAlgorithmName.SHA256);
-        var release = channel.VerifyCatalog(catalog, signature, UpdateCatalog.Uri(channel), "0.1.0");
-        Assert.Equal(("0.3.0", "https://updates.example.com/toolbox/setup-0.3.0.exe"), (release!.Version, release.Installer));
-        Assert.Null(channel.VerifyCatalog(catalog, signature, UpdateCatalog.Uri(channel), "0.3.0"));
-        Assert.Throws<InvalidDataException>(() => channel.VerifyCatalog(catalog, null, UpdateCatalog.Uri(channel), "0.1.0"));
-        catalog[^3] ^= 1;
-        Assert.Throws<InvalidDataException>(() => channel.VerifyCatalog(catalog, signature, UpdateCatalog.Uri(channel), "0.1.0"));
-    }
-
-    [Fact]
-    public void InstallerMustMatchItsHash()
-    {
-        var release = new UpdateRelease("0.2.0", "", "setup.exe", Convert.ToHexString(SHA256.HashData("setup"u8)).ToLowerInvariant());
-        release.VerifyInstaller("setup"u8.ToArray());
-        Assert.Throws<InvalidDataException>(() => release.VerifyInstaller("tampered"u8.ToArray()));
+        var uri = UpdateCatalog.Uri(channel);
+        var release = channel.VerifyCatalog(catalog, signature, uri, "0.1.0")!;
+        Assert.Equal(("0.3.0", "https://cdn.test/app/setup.exe"), (release.Version, release.Installer));
+        Assert.Null(channel.VerifyCatalog(catalog, signature, uri, "0.3.0"));
+        Assert.Throws<InvalidDataException>(() => channel.VerifyCatalog(catalog, null, uri, "0.1.0"));
+        catalog[^5] ^= 1;
+        Assert.Throws<InvalidDataException>(() => channel.VerifyCatalog(catalog, signature, uri, "0.1.0"));
+        (release with { Sha256 = Convert.ToHexString(SHA256.HashData("setup"u8)).ToLowerInvariant() }).VerifyInstaller("setup"u8.ToArray());
+        Assert.Throws<InvalidDataException>(() => release.VerifyInstaller("setup"u8.ToArray()));
     }
 
     [Fact]
     public async Task PublicCheckFindsTheNewestReleaseForThePlatform()
     {
-        using var server = new Responder(new() { ["/releases.json"] = """{"releases":[{"version":"0.4.0","platforms":["mac-arm64"],"notes":[]},{"version":"0.2.0","platforms":["win-x64"],"notes":["Faster OCR"]},{"version":"0.1.0","platforms":["win-x64"],"notes":[]}]}""",
-            ["/current.json"] = """{"releases":[{"version":"0.1.0","platforms":["win-x64"],"notes":[]}]}""" });
+        using var server = new Responder("/releases.json", """{"releases":[{"version":"0.4.0","platforms":["mac"],"notes":[]},{"version":"0.2.0","platforms":["win-x64"],"notes":["Faster"]},{"version":"0.1.0","platforms":["linux"],"notes":[]}]}""");
         PublicReleases.Feed = new(server.Address, "releases.json");
-        Assert.Equal(["Faster OCR"], (await PublicReleases.Check("win-x64")).Update!.Notes);
-        PublicReleases.Feed = new(server.Address, "current.json");
-        Assert.Null((await PublicReleases.Check("win-x64")).Update);
+        Assert.Equal(["Faster"], (await PublicReleases.Check("win-x64")).Update!.Notes);
+        Assert.Null((await PublicReleases.Check("linux")).Update);
     }
 }

@@ -5,22 +5,22 @@ namespace Toolbox.Core;
 
 public sealed record ActionItem(string Task, string? Owner, string? Due, string SourceQuote);
 
-public static partial class ActionExtractor
+public static class ActionExtractor
 {
     public static IEnumerable<ActionItem> Extract(string notes)
     {
         foreach (var line in notes.ReplaceLineEndings("\n").Split('\n'))
         {
-            if (Marker().Match(line) is not { Success: true } match) continue;
+            if (Regex.Match(line, @"^\s*(?:[-*]|\d+\.)?\s*(?:(?:todo|action)[:\s]|\[ \])(?<task>.*)$", RegexOptions.IgnoreCase) is not { Success: true } match) continue;
             string? owner = null, due = null;
-            var task = Field().Replace(match.Groups["task"].Value, field =>
+            var task = Regex.Replace(match.Groups["task"].Value, @"\b(owner|due)=(\S+)", field =>
             {
                 if (field.Groups[1].Value.Equals("owner", StringComparison.OrdinalIgnoreCase)) owner = field.Groups[2].Value;
                 else if (RealDate(field.Groups[2].Value) is { } date) due = date;
                 else return field.Value;
                 return "";
-            });
-            task = Spaces().Replace(task, " ").Trim();
+            }, RegexOptions.IgnoreCase);
+            task = Regex.Replace(task, @"\s+", " ").Trim();
             if (task.Length > 0) yield return new(task, owner, due, line.Trim());
         }
     }
@@ -30,13 +30,4 @@ public static partial class ActionExtractor
 
     internal static string? RealDate(string? value) =>
         DateOnly.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? value : null;
-
-    [GeneratedRegex(@"^\s*(?:[-*]|\d+\.)?\s*(?:(?:todo|action)[:\s]|\[ \])(?<task>.*)$", RegexOptions.IgnoreCase)]
-    private static partial Regex Marker();
-
-    [GeneratedRegex(@"\b(owner|due)=(\S+)", RegexOptions.IgnoreCase)]
-    private static partial Regex Field();
-
-    [GeneratedRegex(@"\s+")]
-    private static partial Regex Spaces();
 }

@@ -7,7 +7,7 @@ public sealed record ModelSettings(Uri Endpoint, string Model)
 {
     internal async Task<T> Ask<T>(NetworkClient network, string prompt)
     {
-        if (!Endpoint.IsLoopback) throw new InvalidOperationException("The local model address must be on this computer, such as http://localhost:11434/v1.");
+        if (!Endpoint.IsLoopback) throw new InvalidOperationException("The local model must run on this computer.");
         var request = JsonSerializer.Serialize(new
         {
             model = Model,
@@ -16,9 +16,8 @@ public sealed record ModelSettings(Uri Endpoint, string Model)
             stream = false,
         });
         var answer = await network.Post(new(Endpoint.AbsoluteUri.TrimEnd('/') + "/chat/completions"), request, default, 4 << 20, TimeSpan.FromMinutes(3));
-        var content = JsonNode.Parse(answer)?["choices"]?[0]?["message"]?["content"]?.GetValue<string>()
-            ?? throw new InvalidDataException("The local model sent no answer.");
-        return JsonSerializer.Deserialize<T>(content, LocalJson.Options) ?? throw new InvalidDataException("The local model sent no answer.");
+        var content = JsonNode.Parse(answer)?["choices"]?[0]?["message"]?["content"]?.GetValue<string>();
+        return (content is null ? default : JsonSerializer.Deserialize<T>(content, LocalJson.Options)) ?? throw new InvalidDataException("The local model sent no answer.");
     }
 }
 
@@ -28,14 +27,13 @@ public sealed class ModelRanking(ModelSettings settings, NetworkClient network)
 {
     public async Task<ModelRankingResult> Rank(string query, IReadOnlyList<(string Path, string Text, int Score)> matches)
     {
-        var answer = await settings.Ask<Answer>(network, $"Rank these screenshots by how well they match “{query}”, best first. " +
-            "Answer only with JSON {\"ranking\":[{\"index\":n,\"reason\":\"…\"}]} naming every index once.\n\n" +
+        var answer = await settings.Ask<Answer>(network, $"Rank every screenshot once by how well it matches “{query}”, best first, as JSON " +
+            "{\"ranking\":[{\"index\":n,\"reason\":\"…\"}]}.\n\n" +
             string.Join("\n\n", matches.Select((match, index) => $"{index + 1}. {Path.GetFileName(match.Path)}\n{match.Text}")));
         var order = answer.Ranking.Select(rank => rank.Index).ToArray();
         if (!order.Order().SequenceEqual(Enumerable.Range(1, matches.Count)))
-            throw new InvalidDataException("The local model didn’t rank each match exactly once.");
-        return new(order, answer.Ranking.Select((rank, position) => (position + 1, rank.Reason))
-            .Where(pair => !string.IsNullOrWhiteSpace(pair.Reason)).ToDictionary(pair => pair.Item1, pair => pair.Reason!));
+            throw new InvalidDataException("The local model didn’t rank each match once.");
+        return new(order, answer.Ranking.Index().Where(rank => rank.Item.Reason is { Length: > 0 }).ToDictionary(rank => rank.Index + 1, rank => rank.Item.Reason!));
     }
 
     private sealed record Answer(Ranked[] Ranking);
@@ -49,8 +47,8 @@ public sealed class ModelActions(ModelSettings settings, NetworkClient network)
 {
     public async Task<ModelActionsResult> Extract(string notes)
     {
-        var answer = await settings.Ask<Answer>(network, "List the action items in these notes. Answer only with JSON " +
-            "{\"actions\":[{\"task\":\"…\",\"owner\":\"…\",\"due\":\"YYYY-MM-DD\",\"quote\":\"the source line, word for word\"}]}.\n\n" + notes);
+        var answer = await settings.Ask<Answer>(network, "List the actions in these notes as JSON " +
+            "{\"actions\":[{\"task\":\"…\",\"owner\":\"…\",\"due\":\"YYYY-MM-DD\",\"quote\":\"its exact source line\"}]}.\n\n" + notes);
         return new([.. answer.Actions.Where(action => !string.IsNullOrWhiteSpace(action.Task)).Select(action => new ActionItem(action.Task!.Trim(),
             action.Owner?.Trim().NullIfEmpty(), ActionExtractor.RealDate(action.Due), action.Quote?.Trim() is { Length: > 0 } quote && notes.Contains(quote) ? quote : ""))]);
     }

@@ -20,7 +20,7 @@ public sealed class ModuleStore(string root)
     public ModuleManifest Verify(ModulePackage package)
     {
         var manifest = LocalJson.Read<ModuleManifest>(package.Path);
-        return manifest.Id == package.Id && !string.IsNullOrWhiteSpace(manifest.Name) && !string.IsNullOrWhiteSpace(manifest.Version) && manifest.Capabilities is not null
+        return manifest is { Name.Length: > 0, Version.Length: > 0, Capabilities: not null } && manifest.Id == package.Id
             ? manifest : throw new InvalidDataException($"The {package.Id} module package is damaged.");
     }
 

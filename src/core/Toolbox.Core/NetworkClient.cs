@@ -21,7 +21,7 @@ public sealed class NetworkClient(HttpClient http)
         var buffer = new byte[81920];
         for (int read; (read = await body.ReadAsync(buffer, linked.Token)) > 0;)
         {
-            if (content.Length + read > limit) throw new InvalidDataException($"{request.RequestUri?.Host} sent more than {limit:N0} bytes.");
+            if (content.Length + read > limit) throw new InvalidDataException("The response is too large.");
             content.Write(buffer, 0, read);
         }
         return content.ToArray();

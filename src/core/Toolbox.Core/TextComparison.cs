@@ -6,7 +6,7 @@ public sealed record TextSpan(string Text, bool Changed);
 
 public sealed record TextLine(int Number, string Text, TextSpan[]? Spans = null);
 
-public sealed partial class TextComparison
+public sealed class TextComparison
 {
     public List<(TextLine Before, TextLine After)> Changed { get; } = [];
     public List<TextLine> Removed { get; } = [];
@@ -37,15 +37,14 @@ public sealed partial class TextComparison
         return result;
     }
 
-    public string Report() => string.Join(Environment.NewLine, new[] { Summary, "", "Changed" }
-        .Concat(Changed.SelectMany(pair => new[] { Side("Before", pair.Before), Side("After", pair.After) }))
-        .Concat(["", "Removed", .. Removed.Select(line => Side("Before", line)), "", "Added", .. Added.Select(line => Side("After", line)), ""]));
+    public string Report() => string.Join(Environment.NewLine, [Summary, "", "Changed", .. Changed.SelectMany(pair => new[] { Side("Before", pair.Before), Side("After", pair.After) }),
+        "", "Removed", .. Removed.Select(line => Side("Before", line)), "", "Added", .. Added.Select(line => Side("After", line)), ""]);
 
     private static string Side(string side, TextLine line) => $"{side} {line.Number}: {line.Text}";
 
     private static string[] Lines(string text) => text.ReplaceLineEndings("\n").Split('\n');
 
-    private static string[] Tokens(string text) => [.. Token().Matches(text).Select(match => match.Value)];
+    private static string[] Tokens(string text) => [.. Regex.Matches(text, @"\w+|\s+|.").Select(match => match.Value)];
 
     private static TextSpan[] Spans(IEnumerable<(string Text, bool Changed)> tokens) => [.. tokens.Aggregate(new List<TextSpan>(), (spans, token) =>
     {
@@ -67,7 +66,4 @@ public sealed partial class TextComparison
             else steps.Add((-1, j++));
         return steps;
     }
-
-    [GeneratedRegex(@"\w+|\s+|.")]
-    private static partial Regex Token();
 }

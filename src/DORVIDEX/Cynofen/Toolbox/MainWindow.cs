@@ -11,6 +11,43 @@ namespace Cynofen.Toolbox;
 
 public sealed partial class MainWindow : Window
 {
+    private const string SampleOriginal = "Checklist\nReview requests within two business days.\nReply by name.\nEmail the weekly status reminder.\nClose tickets.";
+    private const string SampleRevised = "Checklist\nReview requests within one business day.\nReply by name.\nClose tickets.\nAdd a support link to the download page.";
+
+    private void ShowTextCompare()
+    {
+        var original = Input("Original draft", multiline: true);
+        var revised = Input("Revised draft", multiline: true);
+        var output = new StackPanel();
+        var actions = ButtonRow(page);
+        AddButton(actions, "Load sample", () => (original.Text, revised.Text) = (SampleOriginal, SampleRevised));
+        AddButton(actions, "Compare drafts", () => Protect(() =>
+        {
+            var comparison = textComparison = TextComparison.Compare(original.Text, revised.Text);
+            output.Children.Clear();
+            foreach (var (heading, lines) in new (string, (TextLine Line, bool Original)[])[]
+            {
+                ("Changed", [.. comparison.Changed.SelectMany(pair => new[] { (pair.Before, true), (pair.After, false) })]),
+                ("Removed", [.. comparison.Removed.Select(line => (line, true))]),
+                ("Added", [.. comparison.Added.Select(line => (line, false))]),
+            })
+            {
+                if (lines.Length == 0) continue;
+                var group = new StackPanel();
+                output.Children.Add(group);
+                AddCopy(group, heading, true);
+                foreach (var (line, before) in lines) AddDraftLine(group, line.Text, line.Number, line.Spans, before);
+            }
+            Status(comparison.Summary);
+        }));
+        AddButton(actions, "Export comparison…", () => Protect(() =>
+        {
+            var dialog = new SaveFileDialog { FileName = "comparison.txt", Filter = "Text|*.txt" };
+            if (dialog.ShowDialog(this) is true) { ExportComparison(dialog.FileName); Status("Comparison exported."); }
+        }));
+        page.Children.Add(output);
+    }
+
     private static void AddDraftLine(Panel group, string text, int line, TextSpan[]? spans, bool original)
     {
         var prefix = original ? "Original" : "Revised";
@@ -260,6 +297,75 @@ public sealed partial class MainWindow : Window
         Protect(() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }));
     }
 
+    private void ShowLauncher()
+    {
+        ShowPage("Launcher");
+        AddCopy(page, KeyLabel(preferredHotkey) + " opens the Launcher.");
+        var tools = ButtonRow(page);
+        foreach (var module in modules.Installed()) AddButton(tools, module.Name, () => OpenTool(module.Id));
+    }
+
+    private void ShowModules()
+    {
+        ShowPage("Modules");
+        foreach (var package in packages.Values) Protect(() =>
+        {
+            var manifest = modules.Verify(package);
+            var installed = IsInstalled(package.Id);
+            var row = ButtonRow(page);
+            AddCopy(row, $"{manifest.Name} {manifest.Version} · {(installed ? "Installed" : string.Join(", ", manifest.Capabilities))}");
+            if (!installed) AddButton(row, "Install", () => Protect(() =>
+            {
+                if (MessageBox.Show(this, $"Allow {manifest.Name} to use {string.Join(", ", manifest.Capabilities)}?", "Install", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+                modules.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
+                ShowModules();
+            }));
+            else
+            {
+                AddButton(row, "Open", () => OpenTool(package.Id));
+                AddButton(row, "Uninstall", () => Protect(() => { modules.Uninstall(package.Id); ShowModules(); }));
+            }
+        });
+    }
+
+    private void ShowSettings()
+    {
+        ShowPage("Settings");
+        var startup = new CheckBox { Content = "Open the Launcher when Toolbox starts", Foreground = Foreground, IsChecked = ReadSetting<bool?>("start-in-launcher") == true };
+        AutomationProperties.SetName(startup, "Open the Launcher when Toolbox starts");
+        page.Children.Add(startup);
+        startup.Click += (_, _) => Protect(() => SaveSetting("start-in-launcher", startup.IsChecked == true));
+        AddCopy(page, "Launcher shortcut");
+        uint[] keys = [DefaultLauncherKey, .. Enumerable.Range(0x70, 12).Select(key => (uint)key)];
+        var selector = new ComboBox { ItemsSource = keys.Select(KeyLabel).ToArray(), SelectedItem = KeyLabel(preferredHotkey) };
+        AutomationProperties.SetName(selector, "Launcher shortcut");
+        page.Children.Add(selector);
+        AddButton(ButtonRow(page), "Save launcher shortcut", () => Protect(() =>
+        {
+            var key = keys.First(key => Equals(KeyLabel(key), selector.SelectedItem));
+            if (!RegisterLauncher(key, interactive: true)) { selector.SelectedItem = KeyLabel(preferredHotkey); return; }
+            SaveSetting("hotkey", key);
+            Status(KeyLabel(key) + " opens the Launcher.");
+        }));
+        var endpoint = Input("Local model address", ReadSetting<string>("model-endpoint"));
+        var model = Input("Local model name", ReadSetting<string>("model-name"));
+        AddButton(ButtonRow(page), "Save model settings", () => Protect(() =>
+        {
+            SaveSetting("model-endpoint", endpoint.Text.Trim());
+            SaveSetting("model-name", model.Text.Trim());
+            Status("Model settings saved.");
+        }));
+        ShowUpdateSettings(page);
+        AddButton(ButtonRow(page), "Copy troubleshooting summary", () => CopyText("Cynofen Toolbox troubleshooting summary\n" +
+            $"Toolbox version: {CurrentRelease}\nPlatform: Windows x64\nBackground update checks: {(BackgroundUpdateChecksEnabled ? "On" : "Off")}\n" +
+            $"Installed modules: {string.Join(", ", modules.Installed().Select(module => module.Id)).NullIfEmpty() ?? "none"}\n"));
+    }
+
+    private void RenderSettings()
+    {
+        if (page.Children.OfType<TextBlock>().FirstOrDefault()?.Text == "Settings") ShowSettings();
+    }
+
     private static string ChannelPath => Path.Combine(AppContext.BaseDirectory, "Release", "update-channel.json");
     private UpdateChannel? ConfiguredChannel() => File.Exists(ChannelPath) ? LocalJson.Read<UpdateChannel>(ChannelPath) : null;
     private bool BackgroundUpdateChecksEnabled => ReadSetting<bool?>("check-updates") ?? !File.Exists(ChannelPath);
@@ -326,6 +432,16 @@ public sealed partial class MainWindow : Window
         candidate = channel.VerifyCatalog(source, signature, catalogUri, currentRelease: CurrentRelease);
         updateStatus = candidate is null ? "You have the latest version of Toolbox Core." : "Version " + candidate.Version + " is available.";
         if (!quiet) RenderSettings();
+    });
+
+    private async Task LaunchUpdate(UpdateRelease release) => await Protect(async () =>
+    {
+        var installer = await Network().Get(new(release.Installer), default, 1L << 30);
+        release.VerifyInstaller(installer);
+        var path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(release.Installer).LocalPath));
+        await File.WriteAllBytesAsync(path, installer);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        Application.Current.Shutdown();
     });
 
     private async Task CheckPublicRelease()
@@ -448,6 +564,14 @@ public sealed partial class MainWindow : Window
         save.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         if (activeLauncherId == firstId || preferredHotkey != external || ReadSetting<uint?>("hotkey") != external)
             throw new InvalidOperationException("The released shortcut was not activated and saved.");
+    }
+
+    private void VerifyDefaultLauncherRestore()
+    {
+        page.Children.OfType<ComboBox>().Single(box => AutomationProperties.GetName(box) == "Launcher shortcut").SelectedItem = KeyLabel(DefaultLauncherKey);
+        SettingsButton("Save launcher shortcut").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        if (activeLauncherId is null || preferredHotkey != DefaultLauncherKey || ReadSetting<uint?>("hotkey") != DefaultLauncherKey)
+            throw new InvalidOperationException("The default Launcher shortcut was not restored.");
     }
 
     private Button SettingsButton(string label) => page.Children.OfType<StackPanel>()

@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Interop;
+
+namespace Cynofen.Toolbox;
+
+internal static class ClipboardMonitor
+{
+    private static string? last;
+
+    public static void Start(HwndSource source, Action<string> captured)
+    {
+        NativeDesktop.AddClipboardFormatListener(source.Handle);
+        source.AddHook((nint window, int message, nint wParam, nint lParam, ref bool handled) =>
+        {
+            if (message == NativeDesktop.WmClipboardUpdate && Clipboard.ContainsText() && Clipboard.GetText() is var text && text != last) captured(last = text);
+            return 0;
+        });
+    }
+
+    public static void SetText(string text) => Clipboard.SetText(last = text);
+}
