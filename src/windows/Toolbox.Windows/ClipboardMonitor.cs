@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -12,7 +13,10 @@ internal static class ClipboardMonitor
         NativeDesktop.AddClipboardFormatListener(source.Handle);
         source.AddHook((nint window, int message, nint wParam, nint lParam, ref bool handled) =>
         {
-            if (message == NativeDesktop.WmClipboardUpdate && Clipboard.ContainsText() && Clipboard.GetText() is var text && text != last) captured(last = text);
+            string? text = null;
+            try { if (message == NativeDesktop.WmClipboardUpdate && Clipboard.ContainsText()) text = Clipboard.GetText(); }
+            catch (ExternalException) { }
+            if (text is not null && text != last) captured(last = text);
             return 0;
         });
     }

@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
                 {
                     var row = ButtonRow(rows);
                     AddCopy(row, (entry.Pinned ? "Pinned · " : "") + entry.CapturedAtUtc.ToLocalTime().ToString("g") + " · " + entry.Preview + (entry.ContainsSensitiveData ? " · Sensitive" : ""));
-                    AddButton(row, "Restore", () => { var payload = modules.Protection.Unprotect(entry.PayloadBase64); if (entry.ContentKind == "Image") ClipboardMonitor.SetText(System.Text.Encoding.UTF8.GetString(payload)); else CopyText(System.Text.Encoding.UTF8.GetString(payload)); });
+                    AddButton(row, "Restore", () => Protect(() => { var payload = modules.Protection.Unprotect(entry.PayloadBase64); if (entry.ContentKind == "Image") ClipboardMonitor.SetText(System.Text.Encoding.UTF8.GetString(payload)); else CopyText(System.Text.Encoding.UTF8.GetString(payload)); }));
                     AddButton(row, entry.Pinned ? "Unpin" : "Pin", () => { modules.History("clipboard-history").Pin(entry.Id, !entry.Pinned); Refresh(); });
                     AddButton(row, "Delete", () => { modules.History("clipboard-history").Delete(entry.Id); Refresh(); });
                 }
