@@ -116,9 +116,8 @@ public sealed partial class MainWindow : Window
         {
             await Protect(async () =>
             {
-                var service = new OcrService();
-                try { result.Text = await service.RecognizeRegion(); Status("Region recognized. Review before copying or sending it anywhere."); }
-                finally { service.Dispose(); }
+                using var service = new OcrService();
+                result.Text = await service.RecognizeRegion(); Status("Region recognized. Review before copying or sending it anywhere.");
             });
         });
         AddButton(actions, "Copy text", () => CopyText(result.Text));
